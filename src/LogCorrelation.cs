@@ -141,8 +141,8 @@ namespace Teamcenter.Logging
         /// </summary>
         private bool isReadOnly = false;
         /// <summary>
-        /// Holds the handle from the latest LogContext.PushProperty; each push overwrites the
-        /// previous handle.
+        /// Holds the handle from the latest LogContext.PushProperty; each push first disposes the
+        /// previous handle, so the pushed property is replaced rather than stacked.
         /// </summary>
         private IDisposable disposeLogContext = null;
         /// <summary>
@@ -179,6 +179,7 @@ namespace Teamcenter.Logging
             if (!string.IsNullOrEmpty(requestID)) this.requestID.Push(requestID);
             this.isReadOnly = ireadOnly;
             // Runs after the fields are set, so the pushed text reflects the new values.
+            disposeLogContext?.Dispose();
             this.disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
         }
 
@@ -397,17 +398,16 @@ namespace Teamcenter.Logging
                 // "FSC_v3.1_7b04b982" and the request is that session's hash in nine hex digits
                 // followed by "R15530"; the third token is dropped.
                 sessionID = tokens[0] + "." + tokens[1];
-                // Int32.Parse throws FormatException when the chosen token is not an integer (e.g.
-                // "JNI" in a four-token id) and OverflowException when it is out of int range.
-                // Nothing in this method catches either.
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + string.Format(FORMAT_REQUEST_COUNTER, Int32.Parse(tokens[3]));
+                // A counter token that is not an integer (e.g. "JNI" in a four-token id, or "R011")
+                // follows the hash verbatim.
+                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[3], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[3]);
             }
             else if (tokens.Length == 5)
             {
                 // Five tokens: the first three are joined as the session, the fourth is dropped,
                 // and the fifth is the counter.
                 sessionID = tokens[0] + "." + tokens[1] + "." + tokens[2];
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + string.Format(FORMAT_REQUEST_COUNTER, Int32.Parse(tokens[4]));
+                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[4], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[4]);
             }
             else if (tokens.Length == 6)
             {
@@ -415,7 +415,7 @@ namespace Teamcenter.Logging
                 // 5 is the counter. Token 4 is dropped.
                 sessionID = tokens[0] + "." + tokens[1] + "." + tokens[3];
                 userAction = tokens[2];
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + string.Format(FORMAT_REQUEST_COUNTER, Int32.Parse(tokens[5]));
+                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[5], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[5]);
             }
             else if (tokens.Length == 9)
             {
@@ -423,14 +423,14 @@ namespace Teamcenter.Logging
                 // action (token 5); the counter comes from token 8.
                 sessionID = tokens[0] + "." + tokens[1] + "." + tokens[2];
                 userAction = tokens[5];
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + string.Format(FORMAT_REQUEST_COUNTER, Int32.Parse(tokens[8]));
+                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[8], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[8]);
             }
             else if (tokens.Length >= 7)
             {
                 // Seven, eight, or ten or more tokens: the first three form the session, the last
                 // is the counter, and no action is set.
                 sessionID = tokens[0] + "." + tokens[1] + "." + tokens[2];
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + string.Format(FORMAT_REQUEST_COUNTER, Int32.Parse(tokens[tokens.Length - 1]));
+                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[tokens.Length - 1], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[tokens.Length - 1]);
             }
             else // (tokens.Length == 1)
             {
@@ -517,6 +517,7 @@ namespace Teamcenter.Logging
             if (!isReadOnly)
             {
                 requestID.Push(BASE_REQUEST_ID + CalculateRequestCounterStr());
+                disposeLogContext?.Dispose();
                 disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
             }
         }
@@ -543,6 +544,7 @@ namespace Teamcenter.Logging
                 if (requestID.Count > 0)
                 {
                     requestID.Pop();
+                    disposeLogContext?.Dispose();
                     disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
                 }
             }
@@ -567,6 +569,7 @@ namespace Teamcenter.Logging
             if (!this.isReadOnly)
             {
                 this.userAction.Push(userAction);
+                disposeLogContext?.Dispose();
                 disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
             }
         }
@@ -582,6 +585,7 @@ namespace Teamcenter.Logging
                 if (this.userAction.Count > 0)
                 {
                     this.userAction.Pop();
+                    disposeLogContext?.Dispose();
                     disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
                 }
             }
@@ -613,12 +617,15 @@ namespace Teamcenter.Logging
         /// </summary>
         private static String CalculateRequestCounterStr()
         {
-            if (REQUESTIDCOUNTER < int.MaxValue)
-                REQUESTIDCOUNTER++;
-            else
-                REQUESTIDCOUNTER = 1;
-            string value = "R" + REQUESTIDCOUNTER.ToString(COUNTERFORMAT);
-            return value;
+            lock (LOCK)
+            {
+                if (REQUESTIDCOUNTER < int.MaxValue)
+                    REQUESTIDCOUNTER++;
+                else
+                    REQUESTIDCOUNTER = 1;
+                string value = "R" + REQUESTIDCOUNTER.ToString(COUNTERFORMAT);
+                return value;
+            }
         }
         /// <summary>
         /// Joins the fields with dots: "S1.Nav.R001", or "S1.R001" when there is no action. With

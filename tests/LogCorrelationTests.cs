@@ -131,6 +131,8 @@ namespace Teamcenter.Logging.Tests
         [InlineData("FSC_v3.1_7b04b982.0.15530", "FSC_v3.1_7b04b982", "", "#R15530")]
         [InlineData("Tello.ServerMgr.5111111.ReqRlz.3", "Tello.ServerMgr.5111111", "", "#R003")]
         [InlineData("A.B.Act.D.E.7", "A.B.D", "Act", "#R007")]
+        [InlineData("Tello.Server.0.JNI", "Tello.Server", "", "#JNI")]
+        [InlineData("Tello.5111111.ServerMgr.2.UI.C", "Tello.5111111.2", "ServerMgr", "#C")]
         [InlineData("Tello.5111111.ServerMgr.2.PA8000.R011.12", "Tello.5111111.ServerMgr", "", "#R012")]
         [InlineData("Tello.5111111.Pool.PM.2.UI.V2.Q.4", "Tello.5111111.Pool", "UI", "#R004")]
         [InlineData("A.B.C.D.E.F.G.H.I.J.5", "A.B.C", "", "#R005")]
@@ -146,13 +148,12 @@ namespace Teamcenter.Logging.Tests
         }
 
         [Fact]
-        public void LegacyIDWithoutSeparatorUsesDefaultsAndMalformedCounterThrows()
+        public void LegacyIDWithoutSeparatorUsesDefaults()
         {
             string baseSession = LogCorrelation.Create().SessionID;
             LogCorrelation correlation = LogCorrelation.CreateFromLegacyID(null);
             Assert.Equal(baseSession + "NONE", correlation.SessionID);
             Assert.Matches("^[0-9A-F]{9}R001$", correlation.RequestID);
-            Assert.Throws<FormatException>(() => LogCorrelation.CreateFromLegacyID("Tello.Server.0.JNI"));
         }
 
         [Fact]
