@@ -170,14 +170,14 @@ namespace Teamcenter.Logging
         /// then receives its value only if the value is non-empty. A null or "" value therefore
         /// leaves that stack empty and its property returns "".
         /// </summary>
-        private void Initialize(string sessionID, string userAction, string requestID, bool ireadOnly)
+        private void Initialize(string sessionID, string userAction, string requestID, bool readOnly)
         {
             this.sessionID = sessionID;
             this.userAction.Clear();
             if (!string.IsNullOrEmpty(userAction)) this.userAction.Push(userAction);
             this.requestID.Clear();
             if (!string.IsNullOrEmpty(requestID)) this.requestID.Push(requestID);
-            this.isReadOnly = ireadOnly;
+            this.isReadOnly = readOnly;
             // Runs after the fields are set, so the pushed text reflects the new values.
             disposeLogContext?.Dispose();
             this.disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());

@@ -66,15 +66,15 @@ namespace Teamcenter.Logging
 
         public static void AddEventLog(string eventSource, string eventLogName, string manageEventSource, Serilog.Events.LogEventLevel level)
         {
-            bool b = false;
+            bool manageSource = false;
             // Only the exact, case-sensitive string "true" enables source management.
             if (manageEventSource.Equals("true"))
             {
-                b = true;
+                manageSource = true;
             }
             // "." targets the local machine. The level here restricts only this sink, and SetLevel
             // is not called, so the configuration's overall minimum still applies.
-            LOG_CONFIGURATION = LOG_CONFIGURATION.WriteTo.EventLog(eventSource, eventLogName, ".", b, MESSAGE_FORMAT, null, level);
+            LOG_CONFIGURATION = LOG_CONFIGURATION.WriteTo.EventLog(eventSource, eventLogName, ".", manageSource, MESSAGE_FORMAT, null, level);
         }
 
         public static FileInfo CreatRollingFileSink(string relativeFolder, string baseFileName, int backups, Serilog.Events.LogEventLevel level)
@@ -173,13 +173,13 @@ namespace Teamcenter.Logging
 			/// names are padded to five characters so columns line up.
 			/// </summary>
 			private static readonly String[] LEVELS = new String[] { "VRBOSE", "DEBUG", "INFO ", "WARN ", "ERROR", "FATAL" };
-			public void Enrich(LogEvent logEvent, ILogEventPropertyFactory lepf)
+			public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
 			{
-				logEvent.AddOrUpdateProperty(lepf.CreateProperty("UtcTimestamp", logEvent.Timestamp.UtcDateTime));
-				logEvent.AddOrUpdateProperty(lepf.CreateProperty("TcLevel", LEVELS[(int)logEvent.Level]));
+				logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("UtcTimestamp", logEvent.Timestamp.UtcDateTime));
+				logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("TcLevel", LEVELS[(int)logEvent.Level]));
                 // Get binds an instance to any logging thread that has none, so every event shows
                 // the calling thread's current stack tops at the moment of logging.
-                logEvent.AddOrUpdateProperty(lepf.CreateProperty("logcorrelation_id", LogCorrelation.Get().ToString()));
+                logEvent.AddOrUpdateProperty(propertyFactory.CreateProperty("logcorrelation_id", LogCorrelation.Get().ToString()));
 			}
 		}
 	}
