@@ -623,8 +623,7 @@ namespace Teamcenter.Logging
                     REQUESTIDCOUNTER++;
                 else
                     REQUESTIDCOUNTER = 1;
-                string value = "R" + REQUESTIDCOUNTER.ToString(COUNTERFORMAT);
-                return value;
+                return "R" + REQUESTIDCOUNTER.ToString(COUNTERFORMAT);
             }
         }
         /// <summary>
