@@ -398,16 +398,14 @@ namespace Teamcenter.Logging
                 // "FSC_v3.1_7b04b982" and the request is that session's hash in nine hex digits
                 // followed by "R15530"; the third token is dropped.
                 sessionID = tokens[0] + "." + tokens[1];
-                // A counter token that is not an integer (e.g. "JNI" in a four-token id, or "R011")
-                // follows the hash verbatim.
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[3], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[3]);
+                requestID = LegacyRequestID(sessionID, tokens[3]);
             }
             else if (tokens.Length == 5)
             {
                 // Five tokens: the first three are joined as the session, the fourth is dropped,
                 // and the fifth is the counter.
                 sessionID = tokens[0] + "." + tokens[1] + "." + tokens[2];
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[4], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[4]);
+                requestID = LegacyRequestID(sessionID, tokens[4]);
             }
             else if (tokens.Length == 6)
             {
@@ -415,7 +413,7 @@ namespace Teamcenter.Logging
                 // 5 is the counter. Token 4 is dropped.
                 sessionID = tokens[0] + "." + tokens[1] + "." + tokens[3];
                 userAction = tokens[2];
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[5], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[5]);
+                requestID = LegacyRequestID(sessionID, tokens[5]);
             }
             else if (tokens.Length == 9)
             {
@@ -423,14 +421,14 @@ namespace Teamcenter.Logging
                 // action (token 5); the counter comes from token 8.
                 sessionID = tokens[0] + "." + tokens[1] + "." + tokens[2];
                 userAction = tokens[5];
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[8], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[8]);
+                requestID = LegacyRequestID(sessionID, tokens[8]);
             }
             else if (tokens.Length >= 7)
             {
                 // Seven, eight, or ten or more tokens: the first three form the session, the last
                 // is the counter, and no action is set.
                 sessionID = tokens[0] + "." + tokens[1] + "." + tokens[2];
-                requestID = string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(tokens[tokens.Length - 1], out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : tokens[tokens.Length - 1]);
+                requestID = LegacyRequestID(sessionID, tokens[tokens.Length - 1]);
             }
             else // (tokens.Length == 1)
             {
@@ -444,6 +442,15 @@ namespace Teamcenter.Logging
 
 
             return logCorrelation;
+        }
+        /// <summary>
+        /// The session's hash in nine hex digits followed by the counter token: an integer token
+        /// gives "R" plus at least three digits, any other token (e.g. "JNI", or "R011") follows
+        /// the hash verbatim.
+        /// </summary>
+        private static string LegacyRequestID(string sessionID, string counterToken)
+        {
+            return string.Format(FORMAT_REQUEST_ID, sessionID.GetHashCode()) + (Int32.TryParse(counterToken, out int counter) ? string.Format(FORMAT_REQUEST_COUNTER, counter) : counterToken);
         }
         /// <summary>
         /// Return the Log Correlation instance for this thread, or create a new instance of the first instance is not exhibited.
