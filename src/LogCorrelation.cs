@@ -141,8 +141,8 @@ namespace Teamcenter.Logging
         /// </summary>
         private bool isReadOnly = false;
         /// <summary>
-        /// Holds the handle from the latest LogContext.PushProperty; each push first disposes the
-        /// previous handle, so the pushed property is replaced rather than stacked.
+        /// Holds the handle from the latest LogContext.PushProperty; PushLogContext disposes it
+        /// before each new push.
         /// </summary>
         private IDisposable disposeLogContext = null;
         /// <summary>
@@ -179,8 +179,16 @@ namespace Teamcenter.Logging
             if (!string.IsNullOrEmpty(requestID)) this.requestID.Push(requestID);
             this.isReadOnly = readOnly;
             // Runs after the fields are set, so the pushed text reflects the new values.
+            PushLogContext();
+        }
+        /// <summary>
+        /// Disposes the previous LogContext handle and pushes the current text, so the property
+        /// is replaced rather than stacked.
+        /// </summary>
+        private void PushLogContext()
+        {
             disposeLogContext?.Dispose();
-            this.disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
+            disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
         }
 
         /// <summary>
@@ -524,8 +532,7 @@ namespace Teamcenter.Logging
             if (!isReadOnly)
             {
                 requestID.Push(BASE_REQUEST_ID + CalculateRequestCounterStr());
-                disposeLogContext?.Dispose();
-                disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
+                PushLogContext();
             }
         }
         /// <summary>
@@ -551,8 +558,7 @@ namespace Teamcenter.Logging
                 if (requestID.Count > 0)
                 {
                     requestID.Pop();
-                    disposeLogContext?.Dispose();
-                    disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
+                    PushLogContext();
                 }
             }
         }
@@ -576,8 +582,7 @@ namespace Teamcenter.Logging
             if (!this.isReadOnly)
             {
                 this.userAction.Push(userAction);
-                disposeLogContext?.Dispose();
-                disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
+                PushLogContext();
             }
         }
         /// <summary>
@@ -592,8 +597,7 @@ namespace Teamcenter.Logging
                 if (this.userAction.Count > 0)
                 {
                     this.userAction.Pop();
-                    disposeLogContext?.Dispose();
-                    disposeLogContext = Serilog.Context.LogContext.PushProperty("logcorrelation_id", ToString());
+                    PushLogContext();
                 }
             }
         }
